@@ -365,8 +365,7 @@ namespace Evveto.Fml.Cleaner
                     string value = (string)attachedValue.nodeValue;
                     if(IsHardReturnExists(value))
                     {
-                        // Line breaks are removed outright rather than swapped for replaceChar.
-                        attachedValue.nodeValue = ReplaceHardReturn(value, "");
+                        attachedValue.nodeValue = ReplaceHardReturn(value, replaceChar);
                         problemeticCharsList.Add(string.Format("Hard return found in Attachment attribute. Name: '{0}' value: '{1}'", attachedValue.nodeName, value));
                         result = true;
                     }
@@ -451,6 +450,7 @@ namespace Evveto.Fml.Cleaner
         private void InitVariables()
         {
             this.initProcess = false;
+            this.illegalCharactersCounter = 0;
             this.performXmlMarkerTest = false;
             this.errorMessage = string.Empty;
             this.problemeticCharsList.Clear();
