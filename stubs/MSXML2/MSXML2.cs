@@ -25,7 +25,7 @@ namespace MSXML2
         bool resolveExternals { get; set; }
 
         /// <summary>
-        /// Whether the document is validated while it is parsed.
+        /// Whether the document is validated while it is parsed. Kept only; loads here check well-formedness alone.
         /// </summary>
         bool validateOnParse { get; set; }
 
