@@ -197,8 +197,7 @@ namespace Evveto.Fml.Cleaner
             }
 
             // Line and position arrive zero-based because CleanupXml subtracts one from the
-            // parser's one-based values. An index outside the line throws and ends the run through
-            // Execute's catch.
+            // parser's one-based values.
             string text = lines[lineNumber];
             if (RemoveIllegalHexadecimalNumberSequence(text, linePosition, out modLine, out problameticChar))
             {
@@ -206,13 +205,17 @@ namespace Evveto.Fml.Cleaner
             }
             else
             {
-                // Replace swaps every copy of this character in the line, not only the one at the
-                // reported position.
-                problameticChar = text.Substring(linePosition, 1);
+                // Only the character at the reported position is replaced. A position past the end
+                // of the line holds no character, so nothing is changed and processing stops.
+                problameticChar = linePosition < text.Length ? text.Substring(linePosition, 1) : String.Empty;
                 if (0 < problameticChar.Length)
                 {
-                    modLine = text.Replace(problameticChar, replaceChar);
+                    modLine = text.Remove(linePosition, 1).Insert(linePosition, replaceChar);
                     UpdateProblematicLine(lineNumber, lines, modLine, problameticChar, reason);
+                }
+                else
+                {
+                    return true;
                 }
             }
 
@@ -261,16 +264,15 @@ namespace Evveto.Fml.Cleaner
             if (matches == null)
                 return false;
 
-            if (matches.Count > 0)
+            foreach (Match match in matches)
             {
-                Match match = matches[0];
                 problameticChar = match.Value;
                 if (IsCharacterMatchErrorNumber(problameticChar, match.Index, linePosition))
                 {
-                    // regex.Replace replaces every match in the line, even though only the first
-                    // match was checked against the error position.
-                    modText = regex.Replace(text, replaceChar);
+                    // Only the match at the error position is replaced; legal references stay.
+                    modText = text.Remove(match.Index, match.Length).Insert(match.Index, replaceChar);
                     result = true;
+                    break;
                 }
             }
             return result;
@@ -374,6 +376,11 @@ namespace Evveto.Fml.Cleaner
 
             if (result)
             {
+                // Save writes in the declared encoding, which ReadXmlFile parses. The DOM has loaded,
+                // so the header test is skipped.
+                String[] lines;
+                performXmlMarkerTest = true;
+                ReadXmlFile(out lines);
                 // xml re-serializes the whole DOM, which replaces any text built up line by line.
                 xmlData = xmlNode.xml;
                 Save(wipFilePath);   //first save to the wip Filepath
@@ -478,8 +485,9 @@ namespace Evveto.Fml.Cleaner
                 // timestamp. A second copy within the same second overwrites the first.
                 System.IO.File.Copy(this.masterFilePath, backupFilePath, true);
             }
-            catch     //ignore backup file failures
+            catch (Exception ex)    // the master file is not replaced without its backup
             {
+                throw new ApplicationException(String.Format("The backup of '{0}' failed, so it was not replaced. {1}", this.masterFilePath, ex.Message), ex);
             }
         }
 
@@ -584,7 +592,8 @@ namespace Evveto.Fml.Cleaner
             }
             finally
             {
-                if (System.IO.File.Exists(wipFilePath))
+                // Only the working copy is deleted; before it is made, wipFilePath is the user's file.
+                if (this.initProcess && System.IO.File.Exists(wipFilePath))
                     System.IO.File.Delete(wipFilePath);
             }
             return result;

@@ -29,6 +29,11 @@ namespace Evveto.Fml.Cleaner.Tests
             Assert.Equal(2, cleaner.TotalIllegalCharacters);
             Assert.StartsWith("\u0001, Error: ", cleaner.IllegalCharactersList);
             Assert.Contains(Environment.NewLine + "&#x1F;, Error: ", cleaner.IllegalCharactersList);
+
+            // Only the reported character or reference is replaced, not its legal neighbours.
+            string mixed = this.Write("m.fml", Header + "\n<doc><a t=\"x<y\"/><p>&#x09;&#x1F;&#x0A;</p></doc>");
+            Assert.True(cleaner.Execute(mixed, "?"));
+            Assert.Equal(Header + "\n<doc><a t=\"x?y\"/><p>&#x09;?&#x0A;</p></doc>", File.ReadAllText(mixed));
         }
 
         [Fact]
@@ -55,6 +60,11 @@ namespace Evveto.Fml.Cleaner.Tests
             Assert.Equal(1, cleaner.TotalIllegalCharacters);
             Assert.Contains("Name: 'title'", cleaner.IllegalCharactersList);
             Assert.False(cleaner.IllegalCharactersFound);
+
+            string declared = Path.Combine(this.folder, "tw.fml");
+            File.WriteAllBytes(declared, Encoding.Latin1.GetBytes("<?xml version=\"1.0\" encoding=\"windows-1252\"?>\n<doc><attachments><attach title=\"caf\u00e9&#10;\" /></attachments></doc>"));
+            Assert.True(cleaner.Execute(declared, "?"));
+            Assert.Equal(Encoding.Latin1.GetBytes("<?xml version=\"1.0\" encoding=\"windows-1252\"?>\n<doc><attachments><attach title=\"caf\u00e9?\" /></attachments></doc>"), File.ReadAllBytes(declared));
         }
 
         [Fact]
@@ -102,6 +112,14 @@ namespace Evveto.Fml.Cleaner.Tests
             this.AssertRefused(cleaner, "<?xml version=\"1.0\" encoding=\"foo\"?>\n<p>\u0001</p>",
                 "Following error received on loading the file. \n\nSystem does not support the specified encoding");
             this.AssertRefused(cleaner, Header + "\n<p>clean</p>", string.Empty);
+
+            // A file another program holds locked is refused and kept.
+            string locked = this.Write("locked.fml", Header + "\n<p>\u0001</p>");
+            using (new FileStream(locked, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.False(cleaner.Execute(locked, "?"));
+            }
+            Assert.True(File.Exists(locked));
             Assert.Empty(Directory.GetFiles(this.folder, "*.backup-*"));
         }
 
