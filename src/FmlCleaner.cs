@@ -376,11 +376,14 @@ namespace Evveto.Fml.Cleaner
 
             if (result)
             {
-                // Save writes in the declared encoding, which ReadXmlFile parses. The DOM has loaded,
-                // so the header test is skipped.
-                String[] lines;
-                performXmlMarkerTest = true;
-                ReadXmlFile(out lines);
+                // Save writes in the declared encoding, which ReadXmlFile parses when no character
+                // fix has done so. The DOM has loaded, so the header test is skipped.
+                if (currentEncoding == null)
+                {
+                    String[] lines;
+                    performXmlMarkerTest = true;
+                    ReadXmlFile(out lines);
+                }
                 // xml re-serializes the whole DOM, which replaces any text built up line by line.
                 xmlData = xmlNode.xml;
                 Save(wipFilePath);   //first save to the wip Filepath
