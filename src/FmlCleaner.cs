@@ -31,7 +31,7 @@ namespace Evveto.Fml.Cleaner
         private XmlDocument xmlDoc;   // XML object
         private System.Text.Encoding currentEncoding;
         private System.Text.Encoding defaultEncoding;
-        private System.Collections.Specialized.StringCollection problemeticCharsList = new System.Collections.Specialized.StringCollection();
+        private System.Collections.Specialized.StringCollection problematicCharsList = new System.Collections.Specialized.StringCollection();
 
         /// <summary>
         /// Constructs a new instance of the FmlCleaner class with default values.
@@ -179,7 +179,7 @@ namespace Evveto.Fml.Cleaner
         {
             String modLine;                     // Text where characters substitution was made
             String[] lines = null;              // Lines of the text file
-            String problameticChar;             // Character that doesn't match the rules
+            String problematicChar;             // Character that doesn't match the rules
 
             // Returning true tells CleanupXml to stop. Returning false means one change was saved
             // and the file should be parsed again.
@@ -199,19 +199,19 @@ namespace Evveto.Fml.Cleaner
             // Line and position arrive zero-based because CleanupXml subtracts one from the
             // parser's one-based values.
             string text = lines[lineNumber];
-            if (RemoveIllegalHexadecimalNumberSequence(text, linePosition, out modLine, out problameticChar))
+            if (RemoveIllegalHexadecimalNumberSequence(text, linePosition, out modLine, out problematicChar))
             {
-                UpdateProblematicLine(lineNumber, lines, modLine, problameticChar, reason);
+                UpdateProblematicLine(lineNumber, lines, modLine, problematicChar, reason);
             }
             else
             {
                 // Only the character at the reported position is replaced. A position past the end
                 // of the line holds no character, so nothing is changed and processing stops.
-                problameticChar = linePosition < text.Length ? text.Substring(linePosition, 1) : String.Empty;
-                if (0 < problameticChar.Length)
+                problematicChar = linePosition < text.Length ? text.Substring(linePosition, 1) : String.Empty;
+                if (0 < problematicChar.Length)
                 {
                     modLine = text.Remove(linePosition, 1).Insert(linePosition, replaceChar);
-                    UpdateProblematicLine(lineNumber, lines, modLine, problameticChar, reason);
+                    UpdateProblematicLine(lineNumber, lines, modLine, problematicChar, reason);
                 }
                 else
                 {
@@ -223,12 +223,12 @@ namespace Evveto.Fml.Cleaner
         }
 
         // update problematic line and save to the file
-        private void UpdateProblematicLine(int lineNumber, string[] lines, string modLine, string problameticChar, string reason)
+        private void UpdateProblematicLine(int lineNumber, string[] lines, string modLine, string problematicChar, string reason)
         {
             lines[lineNumber] = modLine;
             xmlData = String.Join("\n", lines);
 
-            problemeticCharsList.Add(string.Format("{0}, Error: {1}", problameticChar, reason));
+            problematicCharsList.Add(string.Format("{0}, Error: {1}", problematicChar, reason));
             // Each fix is written to the working copy, because CleanupXml loads the file from disk
             // and not from xmlData.
             Save(wipFilePath);   // first save to the wip Filepath
@@ -238,26 +238,26 @@ namespace Evveto.Fml.Cleaner
 	    /// Removes (replaces) the character from the text where it might break the xml file. 
 	    /// This replaces &#xNN; sequence only where NN is hexadecimal number.
 	    /// </summary>
-        private bool RemoveIllegalHexadecimalNumberSequence(string text, int linePosition, out string modText, out string problameticChar)
+        private bool RemoveIllegalHexadecimalNumberSequence(string text, int linePosition, out string modText, out string problematicChar)
         {
             // Only the two-digit and one-digit forms of a hexadecimal character reference are
             // tried. Any other fault falls back to replacing the single character in
             // ReplaceIllegalCharacters.
-            if (ReplaceCharacterUsingRegularExpression("&#x[0-9a-f][0-9a-f];", text, linePosition, out modText, out problameticChar))
+            if (ReplaceCharacterUsingRegularExpression("&#x[0-9a-f][0-9a-f];", text, linePosition, out modText, out problematicChar))
             {
                 return true;
             }
-            if (ReplaceCharacterUsingRegularExpression("&#x[0-9a-f];", text, linePosition, out modText, out problameticChar))
+            if (ReplaceCharacterUsingRegularExpression("&#x[0-9a-f];", text, linePosition, out modText, out problematicChar))
             {
                 return true;
             }
             return false;
         }
 
-        private bool ReplaceCharacterUsingRegularExpression(String pattern, String text, int linePosition, out string modText, out string problameticChar)
+        private bool ReplaceCharacterUsingRegularExpression(String pattern, String text, int linePosition, out string modText, out string problematicChar)
         {
             bool result = false;
-            problameticChar = string.Empty;
+            problematicChar = string.Empty;
             modText = string.Empty;
             Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
             MatchCollection matches = regex.Matches(text);
@@ -266,8 +266,8 @@ namespace Evveto.Fml.Cleaner
 
             foreach (Match match in matches)
             {
-                problameticChar = match.Value;
-                if (IsCharacterMatchErrorNumber(problameticChar, match.Index, linePosition))
+                problematicChar = match.Value;
+                if (IsCharacterMatchErrorNumber(problematicChar, match.Index, linePosition))
                 {
                     // Only the match at the error position is replaced; legal references stay.
                     modText = text.Remove(match.Index, match.Length).Insert(match.Index, replaceChar);
@@ -282,12 +282,12 @@ namespace Evveto.Fml.Cleaner
         /// <summary>
 	    /// check illegal character position
 	    /// </summary>
-        private bool IsCharacterMatchErrorNumber(String problameticChar, int problameticCharPosition, int originalPos)
+        private bool IsCharacterMatchErrorNumber(String problematicChar, int problematicCharPosition, int originalPos)
         {
             // This accepts an error reported from two characters before the end of the match to
             // one character past it. Example: "&#x1F;" at index 10 has length 6, so endPos is 16
             // and positions 14, 15, 16 and 17 match.
-            int endPos = problameticChar.Length + problameticCharPosition;
+            int endPos = problematicChar.Length + problematicCharPosition;
 
             return (endPos == originalPos || (endPos - 1) == originalPos
                 || (endPos - 2) == originalPos || (endPos + 1) == originalPos);
@@ -368,7 +368,7 @@ namespace Evveto.Fml.Cleaner
                     if(IsHardReturnExists(value))
                     {
                         attachedValue.nodeValue = ReplaceHardReturn(value, replaceChar);
-                        problemeticCharsList.Add(string.Format("Hard return found in Attachment attribute. Name: '{0}' value: '{1}'", attachedValue.nodeName, value));
+                        problematicCharsList.Add(string.Format("Hard return found in Attachment attribute. Name: '{0}' value: '{1}'", attachedValue.nodeName, value));
                         result = true;
                     }
                 }
@@ -463,7 +463,7 @@ namespace Evveto.Fml.Cleaner
             this.illegalCharactersCounter = 0;
             this.performXmlMarkerTest = false;
             this.errorMessage = string.Empty;
-            this.problemeticCharsList.Clear();
+            this.problematicCharsList.Clear();
             this.xmlData = string.Empty;
             this.currentEncoding = null;
             this.defaultEncoding = Encoding.UTF8;
@@ -509,7 +509,7 @@ namespace Evveto.Fml.Cleaner
         {
             // This counts entries in the report, which include attachment fixes as well as
             // character replacements.
-            get { return problemeticCharsList.Count; }
+            get { return problematicCharsList.Count; }
         }
 
         /// <summary>
@@ -520,7 +520,7 @@ namespace Evveto.Fml.Cleaner
             get
             {
                 StringBuilder result = new StringBuilder();
-                foreach (var item in problemeticCharsList)
+                foreach (var item in problematicCharsList)
                 {
                     result.Append(item);
                     result.Append(Environment.NewLine);
@@ -587,7 +587,7 @@ namespace Evveto.Fml.Cleaner
 
                 // The master file is written only when at least one change was recorded, whether a
                 // character fix or an attachment fix.
-                if (problemeticCharsList.Count > 0)
+                if (problematicCharsList.Count > 0)
                 {
                     this.UpdateMasterFile();
                     result = true;
