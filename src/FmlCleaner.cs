@@ -350,14 +350,14 @@ namespace Evveto.Fml.Cleaner
         }
 
         //check if FMLNAME contains hard returns
-        private bool RemoveIllegalCharactersFromAttachmentsName(MSXML2.DOMDocument60 xmlNode)
+        private bool RemoveIllegalCharactersFromAttachmentsName(MSXML2.DOMDocument60 domDocument)
         {
             bool result = false;
             // Attachments are checked on whatever xmlDomDoc last loaded. The working copy is
             // created first so that the save below does not go to the master file.
             if (!initProcess) CreateWorkingCopy();
             //are there any attachments?
-            MSXML2.IXMLDOMNodeList nodes = xmlNode.selectNodes("//attachments/attach");
+            MSXML2.IXMLDOMNodeList nodes = domDocument.selectNodes("//attachments/attach");
             //loop through each attach node and check for title attribute to have illegal characters
             //for each found instance, update the attribute with a replace char
             foreach (MSXML2.IXMLDOMNode nodeAttachment in nodes)
@@ -385,7 +385,7 @@ namespace Evveto.Fml.Cleaner
                     ReadXmlFile(out lines);
                 }
                 // xml re-serializes the whole DOM, which replaces any text built up line by line.
-                xmlData = xmlNode.xml;
+                xmlData = domDocument.xml;
                 Save(wipFilePath);   //first save to the wip Filepath
             }
 
