@@ -17,7 +17,7 @@ namespace Evveto.Fml.Cleaner
     public class FmlCleaner
     {
         private String replaceChar;
-        private System.String wipFilePath;  // working file path
+        private String wipFilePath;  // working file path
         private String masterFilePath;    // Backup Fedx file path
         private String xmlData;  // XML Data
         private String errorMessage;
@@ -127,12 +127,11 @@ namespace Evveto.Fml.Cleaner
             // resets the flag.
             performXmlMarkerTest = true;
 
-            String xmlDataTemp = xmlData;
             String value; // Temp storage
 
             // Splitting on '\n' alone leaves any '\r' at the end of each line. Joining with "\n"
             // in UpdateProblematicLine therefore restores the original line endings.
-            lines = xmlDataTemp.Split('\n');
+            lines = xmlData.Split('\n');
 
             if (0 == lines.Length)
             {
